@@ -1,7 +1,6 @@
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 namespace GenerallyLit
 {
