@@ -86,7 +86,9 @@ public class ZNetPeer
     {
         name = null;
         package = null;
-        if (!IsConnected() || m_socket.Available == 0) return false;
+        // A closed connection has no socket left; the pump drops it after reading what arrived.
+        Socket s = m_socket.Client;
+        if (s == null || s.Available == 0) return false;
         name = m_reader.ReadString();
         package = new ZPackage(m_reader.ReadBytes(m_reader.ReadInt32()));
         return true;
