@@ -40,12 +40,12 @@ for (int i = 1; i < args.Length; i += 2)
     }
 }
 
-// 1. The mod loader: the settings folder, then the plugin on its own object.
+// The mod loader: the settings folder, then the plugin on its own object.
 Paths.ConfigPath = Directory.CreateDirectory(configDir).FullName;
 GameObject loader = new GameObject("BepInEx_Manager");
 loader.AddComponent<Plugin>();
 
-// 2. The game loads its item table, then wakes the world's environment with its clock running.
+// The game loads its item table, then wakes the world's environment with its clock running.
 ObjectDB table = new GameObject("ObjectDB prefab").AddComponent<ObjectDB>();
 foreach ((string name, int maxStack, float weight) in new[] { ("Wood", 50, 2f), ("Arrow", 100, 0.1f), ("Sword", 1, 1.5f) })
 {
@@ -60,7 +60,7 @@ game.AddComponent<ObjectDB>().CopyOtherDB(table);
 EnvMan.m_worldTime = worldTime;
 game.AddComponent<EnvMan>();
 
-// 3. The network: a server listens, a player joins it and sends its objects to it.
+// The network: a server listens, a player joins it and sends its objects to it.
 ZNet net = new ZNet(isServer);
 ZDOMan zdoMan = new ZDOMan();
 if (isServer)
@@ -74,7 +74,7 @@ else
         zdoMan.m_peers.Add(new ZDOPeer { m_peer = peer });
 }
 
-// 4. The frames, each one a fixed step of world time, kept to real time.
+// The frames, each one a fixed step of world time, kept to real time.
 Stopwatch clock = Stopwatch.StartNew();
 for (int frame = 1; frame * FrameSeconds <= seconds; frame++)
 {
@@ -86,7 +86,7 @@ for (int frame = 1; frame * FrameSeconds <= seconds; frame++)
     if (wait > TimeSpan.Zero) Thread.Sleep(wait);
 }
 
-// 5. What the plugin made of the world, then leave the server and exit.
+// What the plugin made of the world, then leave the server and exit.
 foreach (GameObject item in ObjectDB.instance.m_items)
 {
     ItemDrop.ItemData.SharedData shared = item.GetComponent<ItemDrop>().m_itemData.m_shared;
