@@ -109,9 +109,9 @@ namespace GenerallyLit
         {
             private static void Postfix()
             {
-                ApplyCycleLength();
                 // EnvMan may be created after Apply ran at startup, so the length is set again
                 // here.
+                ApplyCycleLength();
                 LogCurrentTimeOfDay();
             }
         }

@@ -18,17 +18,17 @@ namespace GenerallyLit
     // ------------------------------------------------------------------
     internal static class ItemTuning
     {
-        /// <summary>
-        /// Keyed by the shared data object, so two prefabs sharing one SharedData are cached once.
-        /// </summary>
+        // Cached per item rather than as two parallel structures, so an
+        // item can never be in one and not the other.
         private struct Original
         {
             public int MaxStack;
             public float Weight;
         }
 
-        // Cached per item rather than as two parallel structures, so an
-        // item can never be in one and not the other.
+        /// <summary>
+        /// Keyed by the shared data object, so two prefabs sharing one SharedData are cached once.
+        /// </summary>
         private static readonly Dictionary<ItemDrop.ItemData.SharedData, Original> Originals =
             new Dictionary<ItemDrop.ItemData.SharedData, Original>();
 
